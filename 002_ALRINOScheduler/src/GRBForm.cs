@@ -10,7 +10,6 @@ using System.Threading;
 
 using ALRINO;
 using ALRINO.Scheduler;
-using SchedulerRemoteInterface;
 
 
 namespace ALRINO.Scheduler {

@@ -33,8 +33,8 @@ namespace ALRINO.Scheduler
     Xml P;
 
     /// <summary>
-    /// The settings file sits beside the program, or beside the folder containing GRBReceiver\bin
-    /// when run from a build tree.
+    /// The settings file sits beside the program, or beside the folder containing GRBReceiver/bin
+    /// when run from a build tree (with the platform's directory separator).
     /// </summary>
     public GrbConfig(GRBForm frm)
     {
@@ -42,14 +42,14 @@ namespace ALRINO.Scheduler
       string path = System.Reflection.Assembly.GetEntryAssembly().Location;
       // Under a build tree the path is cut at this marker, so the file lands in the folder above
       // GRBReceiver rather than in bin.
-      int lastSlashPos = path.LastIndexOf("\\GRBReceiver\\bin\\");
+      int lastSlashPos = path.LastIndexOf(Path.DirectorySeparatorChar + "GRBReceiver" + Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar);
       if (lastSlashPos == -1)
       {
-        // Otherwise cut at the last backslash, leaving the folder that holds the executable.
-        lastSlashPos = path.LastIndexOf('\\');
+        // Otherwise cut at the last directory separator, leaving the folder that holds the executable.
+        lastSlashPos = path.LastIndexOf(Path.DirectorySeparatorChar);
       }
       path = path.Remove(lastSlashPos, path.Length - lastSlashPos);
-      path += "\\GRBReceiver.exe.xml";
+      path += Path.DirectorySeparatorChar + "GRBReceiver.exe.xml";
       // Only a brand new file gets defaults written; an existing file is read as is and missing
       // keys fall back to each getter's default.
       if (!File.Exists(path))
