@@ -224,7 +224,10 @@ INSERT INTO Users (Name) SELECT 'Observer' WHERE NOT EXISTS (SELECT 1 FROM Users
     public string Description;
     public double RA;
     public double Dec;
-    public int SetCount;
+    /// <summary>
+    /// A new observation is taken as one set.
+    /// </summary>
+    public int SetCount = 1;
     public bool ImmediatelyAfterPrevious;
     public StatusValue Status;
   }

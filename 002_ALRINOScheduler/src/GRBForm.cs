@@ -680,7 +680,8 @@ public class GRBForm : System.Windows.Forms.Form {
         try {
             transport.Send( email );
         } catch ( Exception x ) {
-            ntiTray.ShowBalloonTip( 5000, "Email Alert Failed", x.Message, ToolTipIcon.Warning );
+            // Shown from the form's thread: under Mono a balloon belongs to the thread that makes it.
+            BeginInvoke( new Action( () => ntiTray.ShowBalloonTip( 5000, "Email Alert Failed", x.Message, ToolTipIcon.Warning ) ) );
         }
     }
 }

@@ -76,18 +76,21 @@ public sealed class Receiver : IDisposable
         get { return m_Main.IsAlive; }
     }
 
-    public static object[] Query(string sql)
+    /// <summary>
+    /// The rows that the query finds in the receiver's database, each as its values joined by '|'.
+    /// </summary>
+    public static string[] Query(string sql)
     {
         using (SqliteConnection c = new SqliteConnection("Data Source=" + Path.Combine(Dir, "Scheduler.sqlite")))
         {
             c.Open();
-            List<object> rows = new List<object>();
+            List<string> rows = new List<string>();
             using (SqliteDataReader r = new SqliteCommand(sql, c).ExecuteReader())
                 while (r.Read())
                 {
                     object[] row = new object[r.FieldCount];
                     r.GetValues(row);
-                    rows.Add(row.Length == 1 ? row[0] : row);
+                    rows.Add(string.Join("|", row));
                 }
             return rows.ToArray();
         }
@@ -130,11 +133,16 @@ public class Driver : MarshalByRefObject
     }
 
     /// <summary>
-    /// The texts of the tray balloons on show.
+    /// The tray balloons on show, each as its title and text.
     /// </summary>
     public string[] Balloons
     {
-        get { return Forms("BalloonWindow").Select(f => f.Text).ToArray(); }
+        get { return Forms("BalloonWindow").Select(f => Private(f, "title") + ": " + f.Text).ToArray(); }
+    }
+
+    static object Private(Form f, string field)
+    {
+        return f.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
     }
 
     Form[] Forms(string type)
@@ -150,7 +158,7 @@ public class Driver : MarshalByRefObject
     {
         foreach (Form box in Forms("MessageBoxForm"))
         {
-            Boxes.Add(box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+            Boxes.Add(box.Text + ": " + Private(box, "msgbox_text"));
             box.Invoke(new Action(() => box.Controls.OfType<Button>().First(b => b.Text == Answer).PerformClick()));
         }
     }
@@ -174,6 +182,16 @@ public class Driver : MarshalByRefObject
             Thread.Sleep(50);
         }
         return form.EndInvoke(call);
+    }
+
+    /// <summary>
+    /// The settings as the property grid is handed them: category and name, in that order.
+    /// </summary>
+    public string[] GridProperties()
+    {
+        object conf = Walk("propGrid.SelectedObject", null, false);
+        return System.ComponentModel.TypeDescriptor.GetConverter(conf).GetProperties(conf)
+            .Cast<System.ComponentModel.PropertyDescriptor>().Select(p => p.Category + "/" + p.DisplayName).ToArray();
     }
 
     /// <summary>

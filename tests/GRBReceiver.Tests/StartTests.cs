@@ -13,7 +13,7 @@ public class StartTests
         }
         using (Receiver r = new Receiver(false))
             Assert.True(r.Drive.Started);
-        Assert.Equal(new object[] { "GRB Followups" }, Receiver.Query("SELECT Projects.Name FROM Projects JOIN Users ON Users.ID = UserID WHERE Users.Name = 'Observer'"));
+        Assert.Equal(new[] { "GRB Followups" }, Receiver.Query("SELECT Projects.Name FROM Projects JOIN Users ON Users.ID = UserID WHERE Users.Name = 'Observer'"));
     }
 
     [Fact]
