@@ -108,6 +108,21 @@ namespace Stubs
         public void InterruptDispatcher(bool StopRunningPlans)
         {
             Console.WriteLine("InterruptDispatcher(StopRunningPlans: " + StopRunningPlans + ")");
+            // The receiver interrupts right after it commits a plan: tell each subscriber. One that
+            // has gone away is dropped.
+            DatabaseChangeEventHandler handlers = OnDatabaseChange;
+            if (handlers != null)
+                foreach (DatabaseChangeEventHandler handler in handlers.GetInvocationList())
+                {
+                    try
+                    {
+                        handler(this, new Database.ChangeEventArgs());
+                    }
+                    catch (Exception)
+                    {
+                        OnDatabaseChange -= handler;
+                    }
+                }
         }
 
         public void PopTrayBalloon(string title, string msg, ToolTipIcon icon)

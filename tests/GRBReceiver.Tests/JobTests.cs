@@ -68,14 +68,14 @@ public class JobTests
         return r.Drive.Balloons;
     }
 
-    static string[] Fake(Receiver r, int item)
+    internal static string[] Fake(Receiver r, int item)
     {
         r.Drive.Set("cbGenFake.SelectedIndex", item);
         r.Drive.Run("tmrAlert_Tick");
         return r.Drive.Balloons;
     }
 
-    static string[] Plans()
+    internal static string[] Plans()
     {
         return Receiver.Query("SELECT Name FROM Plans");
     }
