@@ -46,15 +46,15 @@ public class JobTests
     }
 
     /// <summary>
-    /// An alert record for a burst now at the given altitude in the east, dated minutesAgo.
+    /// An alert record, dated a minute ago, for a burst now 60 degrees up in the east.
     /// </summary>
-    static string Record(string name, double alt, double minutesAgo)
+    static string Record(string name)
     {
         double ra, dec;
         DateTime now = DateTime.UtcNow;
-        new Stubs.SchedulerStub(35.0, -110.0, true).AltAzToRaDec(alt, 90.0, now, out ra, out dec);
+        new Stubs.SchedulerStub(35.0, -110.0, true).AltAzToRaDec(60.0, 90.0, now, out ra, out dec);
         return "7;" + name + ";" + ALRINO.Scheduler.Sexagesimal.FormatHMS(ra) + ";" + ALRINO.Scheduler.Sexagesimal.FormatHMS(dec)
-            + ";" + now.AddMinutes(-minutesAgo).ToString("yyyy/MM/dd;HH:mm:ss");
+            + ";" + now.AddMinutes(-1.0).ToString("yyyy/MM/dd;HH:mm:ss");
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ public class JobTests
         using (Receiver r = new Receiver())
         {
             r.Drive.Set("c_Conf.AlerterUri", AlerterUri);
-            Alert = Record("GRB261213A", 60.0, 1.0);
+            Alert = Record("GRB261213A");
             Poll(r);
             Assert.Equal(Alert, r.Drive.Get("c_Conf.LastAlert"));
             Poll(r);

@@ -145,10 +145,9 @@ public class Driver : MarshalByRefObject
         return f.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
     }
 
-    Form[] Forms(string type)
+    static Form[] Forms(string type)
     {
-        lock (this)
-            return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == type).ToArray();
+        return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == type).ToArray();
     }
 
     /// <summary>
@@ -164,24 +163,22 @@ public class Driver : MarshalByRefObject
     }
 
     /// <summary>
-    /// Closes the balloons on show, then calls a member of the form on its UI thread (a handler
-    /// gets a null sender and empty event arguments) and waits for it to return.
+    /// Closes the balloons on show, then calls one of the form's event handlers on its UI thread,
+    /// answering message boxes until it returns.
     /// </summary>
-    public object Run(string method, params object[] args)
+    public void Run(string handler)
     {
         GRBForm form = Form;
         foreach (Form b in Forms("BalloonWindow"))
             b.Invoke(new Action(b.Close));
-        MethodInfo m = typeof(GRBForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-        if (args.Length == 0 && m.GetParameters().Length == 2)
-            args = new object[] { null, EventArgs.Empty };
-        IAsyncResult call = form.BeginInvoke(new Func<object>(() => m.Invoke(form, args)));
+        MethodInfo m = typeof(GRBForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
+        IAsyncResult call = form.BeginInvoke(new Action(() => m.Invoke(form, new object[] { null, EventArgs.Empty })));
         while (!call.IsCompleted)
         {
             AnswerBoxes();
             Thread.Sleep(50);
         }
-        return form.EndInvoke(call);
+        form.EndInvoke(call);
     }
 
     /// <summary>
@@ -218,7 +215,7 @@ public class Driver : MarshalByRefObject
         {
             if (set && i == names.Length - 1)
             {
-                TypeDescriptor(o, names[i]).SetValue(o, value);
+                System.ComponentModel.TypeDescriptor.GetProperties(o)[names[i]].SetValue(o, value);
                 return null;
             }
             const BindingFlags all = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
@@ -226,10 +223,5 @@ public class Driver : MarshalByRefObject
             o = f != null ? f.GetValue(o) : o.GetType().GetProperty(names[i], all).GetValue(o, null);
         }
         return o;
-    }
-
-    static System.ComponentModel.PropertyDescriptor TypeDescriptor(object o, string name)
-    {
-        return System.ComponentModel.TypeDescriptor.GetProperties(o)[name];
     }
 }
