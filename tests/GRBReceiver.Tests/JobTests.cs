@@ -177,7 +177,7 @@ public class JobTests
             r.Drive.Set("c_Conf.EnableEmailAlerts", true);
             r.Drive.Set("c_Conf.EmailServer", "127.0.0.1");
             r.Drive.Set("c_Conf.EmailToAddress", "a@example.org, b@example.org");
-            Assert.True(r.Until(() => new TcpClient().ConnectAsync("127.0.0.1", 25).Wait(1000)));
+            Assert.True(r.Until(() => { try { new TcpClient("127.0.0.1", 25).Close(); return true; } catch (SocketException) { return false; } }));
             string text = Fake(r, 3).Single().Substring("GRB Alert: ".Length);
             Assert.True(r.Until(() => { lock (mail) return mail.ToString().Contains(text); }));
             Assert.Contains("To: a@example.org, b@example.org", mail.ToString());
