@@ -8,15 +8,20 @@ namespace ALRINO.Profile
 {
   /// <summary>
   /// Settings kept in an XML file: a profile element holding section elements, each holding entry
-  /// elements whose text is the value. Every SetValue saves the file.
+  /// elements whose text is the value. The file is read once; every SetValue saves it.
   /// </summary>
   public class Xml
   {
     string m_FileName;
+    XmlDocument m_Doc = new XmlDocument();
 
     public Xml(string fileName)
     {
       m_FileName = fileName;
+      if (File.Exists(m_FileName))
+        m_Doc.Load(m_FileName);
+      else
+        m_Doc.AppendChild(m_Doc.CreateElement("profile"));
     }
 
     /// <summary>
@@ -24,7 +29,7 @@ namespace ALRINO.Profile
     /// </summary>
     public string GetValue(string section, string entry, string defaultValue)
     {
-      XmlElement e = Find(Load(), section, entry, false);
+      XmlElement e = Find(section, entry, false);
       return e == null ? defaultValue : e.InnerText;
     }
 
@@ -45,24 +50,13 @@ namespace ALRINO.Profile
 
     public void SetValue(string section, string entry, object value)
     {
-      XmlDocument doc = Load();
-      Find(doc, section, entry, true).InnerText = value.ToString();
-      doc.Save(m_FileName);
+      Find(section, entry, true).InnerText = value.ToString();
+      m_Doc.Save(m_FileName);
     }
 
-    XmlDocument Load()
+    XmlElement Find(string section, string entry, bool create)
     {
-      XmlDocument doc = new XmlDocument();
-      if (File.Exists(m_FileName))
-        doc.Load(m_FileName);
-      else
-        doc.AppendChild(doc.CreateElement("profile"));
-      return doc;
-    }
-
-    static XmlElement Find(XmlDocument doc, string section, string entry, bool create)
-    {
-      XmlElement s = Child(doc.DocumentElement, "section", section, create);
+      XmlElement s = Child(m_Doc.DocumentElement, "section", section, create);
       return s == null ? null : Child(s, "entry", entry, create);
     }
 
