@@ -662,22 +662,23 @@ public class GRBForm : System.Windows.Forms.Form {
         // Create message
         System.Net.Mail.MailMessage email = new System.Net.Mail.MailMessage();
         email.From = new MailAddress( "grb@noreply.net", "ACP GRB Receiver" );
-        foreach ( string a in elist ) {
-            email.To.Add( a.Trim() );
-        }
-        email.Subject = c_EmailSubj;
-        email.Body = c_EmailMsg;
-
-        // create transport
-        SmtpClient transport = new SmtpClient( c_Conf.EmailServer );
-        // With an empty username no credentials are sent.
-        if ( c_Conf.EmailUsername != "" ) {
-            System.Net.ICredentialsByHost cred = new NetworkCredential( c_Conf.EmailUsername, c_Conf.EmailPassword );
-            transport.Credentials = cred;
-        }
-
-        // Send
+        // An empty or malformed address throws, so it is reported like a failed send.
         try {
+            foreach ( string a in elist ) {
+                email.To.Add( a.Trim() );
+            }
+            email.Subject = c_EmailSubj;
+            email.Body = c_EmailMsg;
+
+            // create transport
+            SmtpClient transport = new SmtpClient( c_Conf.EmailServer );
+            // With an empty username no credentials are sent.
+            if ( c_Conf.EmailUsername != "" ) {
+                System.Net.ICredentialsByHost cred = new NetworkCredential( c_Conf.EmailUsername, c_Conf.EmailPassword );
+                transport.Credentials = cred;
+            }
+
+            // Send
             transport.Send( email );
         } catch ( Exception x ) {
             // Shown from the form's thread: under Mono a balloon belongs to the thread that makes it.

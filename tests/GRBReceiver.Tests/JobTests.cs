@@ -166,7 +166,7 @@ public class JobTests
     }
 
     [Fact]
-    public void EmailAlertGoesToEachAddressAndAFailureGivesItsBalloon()
+    public void EmailAlertGoesToEachAddressAndABadAddressOrAFailureGivesItsBalloon()
     {
         Process smtp = Process.Start(new ProcessStartInfo("python3", "-u -m smtpd -n -c DebuggingServer 127.0.0.1:25") { UseShellExecute = false, RedirectStandardOutput = true });
         System.Text.StringBuilder mail = new System.Text.StringBuilder();
@@ -176,8 +176,12 @@ public class JobTests
         {
             r.Drive.Set("c_Conf.EnableEmailAlerts", true);
             r.Drive.Set("c_Conf.EmailServer", "127.0.0.1");
-            r.Drive.Set("c_Conf.EmailToAddress", "a@example.org, b@example.org");
             Assert.True(r.Until(() => { try { new TcpClient("127.0.0.1", 25).Close(); return true; } catch (SocketException) { return false; } }));
+            // A trailing comma leaves an empty address: a failure balloon, and the receiver runs on.
+            r.Drive.Set("c_Conf.EmailToAddress", "a@example.org,");
+            Fake(r, 3);
+            Assert.True(r.Until(() => r.Drive.Balloons.Any(b => b.StartsWith("Email Alert Failed: "))));
+            r.Drive.Set("c_Conf.EmailToAddress", "a@example.org, b@example.org");
             string text = Fake(r, 3).Single().Substring("GRB Alert: ".Length);
             Assert.True(r.Until(() => { lock (mail) return mail.ToString().Contains(text); }));
             Assert.Contains("To: a@example.org, b@example.org", mail.ToString());
