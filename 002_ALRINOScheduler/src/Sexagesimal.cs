@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace ALRINO.Scheduler
@@ -57,15 +58,14 @@ namespace ALRINO.Scheduler
         return 0.0;
       }
 
-      // Convert uses the current culture, so a dot decimal may misparse where the comma is the
-      // decimal mark.
-      double IntValue = Convert.ToDouble(m[0].Value);
+      // Read with the invariant culture, so the decimal mark is a dot on every machine.
+      double IntValue = Convert.ToDouble(m[0].Value, CultureInfo.InvariantCulture);
       if (m.Count > 1)
       {
-        IntValue += (Convert.ToDouble(m[1].Value) / 60.0);
+        IntValue += (Convert.ToDouble(m[1].Value, CultureInfo.InvariantCulture) / 60.0);
         if (m.Count > 2)
         {
-          IntValue += (Convert.ToDouble(m[2].Value) / 3600.0);
+          IntValue += (Convert.ToDouble(m[2].Value, CultureInfo.InvariantCulture) / 3600.0);
         }
       }
 
@@ -110,13 +110,14 @@ namespace ALRINO.Scheduler
         }
       }
       // Rounding the seconds to the chosen digits can yield "60", e.g. 59.7 with no decimals.
-      string ThirdField = dValue.ToString(DoubleFormat);
+      // The decimal mark is a dot, as Parse reads it.
+      string ThirdField = dValue.ToString(DoubleFormat, CultureInfo.InvariantCulture);
       // Carry a rounded 60 seconds into minutes, and 60 minutes into the first field, so 0.99999
       // prints 01:00:00, not 00:59:60.
       if ((ThirdField.Substring(0, 2) == "60"))
       {
         dValue = 0.0;
-        ThirdField = dValue.ToString(DoubleFormat);
+        ThirdField = dValue.ToString(DoubleFormat, CultureInfo.InvariantCulture);
         iValue2 += 1;
 
         if (iValue2 == 60)

@@ -102,6 +102,23 @@ public class JobTests
     }
 
     [Fact]
+    public void AlertCoordinatesReadTheSameWhereTheDecimalMarkIsAComma()
+    {
+        System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            double ra = 12.0 + 30.0 / 60.0 + 36.5 / 3600.0;
+            Assert.Equal(ra, new ALRINO.Scheduler.GRBForm.GrbInfo("7;GRB261213A;12:30:36.5;+20:00:00;2026/12/13;10:00:00").RA, 9);
+            Assert.Equal(ra, ALRINO.Scheduler.Sexagesimal.Parse(ALRINO.Scheduler.Sexagesimal.FormatHMS(ra, 1)), 9);
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void EachRefusingCheckGivesItsBalloonAndSchedulesNothing()
     {
         using (Receiver r = new Receiver())
