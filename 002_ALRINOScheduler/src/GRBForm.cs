@@ -502,7 +502,7 @@ public class GRBForm : System.Windows.Forms.Form {
                 o2.RA = grb.RA;
                 o2.Dec = grb.Dec;
                 // Each of the n sets repeats the image list below, so the per-image counts are
-                // divided by n.
+                // divided by n, rounded up so no configured image is lost.
                 o2.SetCount = n;	// beak it up into chunks
                 o2.ImmediatelyAfterPrevious = true;	// don't allow and of the chunks to be skipped
                 o2.Status = Observation.StatusValue.Scheduling;
@@ -513,8 +513,8 @@ public class GRBForm : System.Windows.Forms.Form {
                 i3.Name = c_Conf.Filter1;
                 i3.ExposureInterval = (float)c_Conf.LongExposureInterval1;
                 i3.Filter = c_Conf.Filter1;
-                // Integer division, e.g. 20 images over n = 4 sets gives 5 per set.
-                i3.RepeatCount = (short)(c_Conf.LongExposureCount1 / n);	// shared between the chunks
+                // Rounded up: 20 images over n = 3 sets gives 7 per set.
+                i3.RepeatCount = (short)((c_Conf.LongExposureCount1 + n - 1) / n);	// shared between the chunks
                 i3.Status = Image.StatusValue.Scheduling;
                 i3.Update(true);
 
@@ -523,7 +523,7 @@ public class GRBForm : System.Windows.Forms.Form {
                     i4.Name = c_Conf.Filter2;
                     i4.ExposureInterval = (float)c_Conf.LongExposureInterval2;
                     i4.Filter = c_Conf.Filter2;
-                    i4.RepeatCount = (short)(c_Conf.LongExposureCount2 / n);
+                    i4.RepeatCount = (short)((c_Conf.LongExposureCount2 + n - 1) / n);
                     i4.Status = Image.StatusValue.Scheduling;
                     i4.Update(true);
                 }

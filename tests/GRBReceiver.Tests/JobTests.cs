@@ -148,14 +148,14 @@ public class JobTests
                 Receiver.Query("SELECT o.Name, SetCount, Filter, RepeatCount, ExposureInterval FROM Observations o JOIN Images i ON o.ID = ObservationID ORDER BY i.ID"));
             Assert.Contains("InterruptDispatcher(StopRunningPlans: True)", console.ToString());
 
-            // Filter 2 named: 3900 s long in seven sets, the per-set counts rounded down.
+            // Filter 2 named: 3900 s long in seven sets, the per-set counts rounded up so none is lost.
             r.Drive.Set("c_Conf.Filter2", "R");
             r.Drive.Set("c_Conf.QuickExposureCount2", 2);
             r.Drive.Set("c_Conf.LongExposureCount2", 10);
             r.Drive.Set("c_Conf.LongExposureInterval2", 30.0);
             Fake(r, 1);
             Assert.Equal(new[] { "Acquire 65 minutes of data|7" }, Receiver.Query("SELECT Description, SetCount FROM Observations WHERE ID = 4"));
-            Assert.Equal(new[] { "I|3", "R|2", "I|4", "R|1" }, Receiver.Query("SELECT Filter, RepeatCount FROM Images WHERE ObservationID > 2 ORDER BY ID"));
+            Assert.Equal(new[] { "I|3", "R|2", "I|5", "R|2" }, Receiver.Query("SELECT Filter, RepeatCount FROM Images WHERE ObservationID > 2 ORDER BY ID"));
         }
     }
 
