@@ -37,7 +37,7 @@ public class GRBForm : System.Windows.Forms.Form {
         }
         /// <summary>
         /// Fewer than six fields throw IndexOutOfRangeException; date and time are joined with a
-        /// space and parsed with the current culture.
+        /// space and parsed with the invariant culture, so the year is Gregorian on every machine.
         /// </summary>
         public GrbInfo( string grb ) {
             string[] toks = grb.Split(';');
@@ -45,7 +45,7 @@ public class GRBForm : System.Windows.Forms.Form {
             Name = toks[1].Trim();
             RA = Sexagesimal.Parse( toks[2].Trim() );
             Dec = Sexagesimal.Parse( toks[3].Trim() );
-            UtcDate = Convert.ToDateTime( toks[4].Trim() + " " + toks[5].Trim() );
+            UtcDate = Convert.ToDateTime( toks[4].Trim() + " " + toks[5].Trim(), System.Globalization.CultureInfo.InvariantCulture );
         }
     }
 
@@ -613,7 +613,7 @@ public class GRBForm : System.Windows.Forms.Form {
         c_App.AltAzToRaDec(Alt, Az, CoordUtcDate, out ra, out dec);
         return "123;FAKE" + c_RandGen.Next(999999).ToString("000000") + ";"
                 + Sexagesimal.FormatHMS(ra) + ";" + Sexagesimal.FormatHMS(dec) + ";"
-                + AlertUtcDate.ToString("yyyy/MM/dd;HH:mm:ss");
+                + AlertUtcDate.ToString("yyyy/MM/dd;HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>

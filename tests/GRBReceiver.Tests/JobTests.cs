@@ -102,15 +102,20 @@ public class JobTests
     }
 
     [Fact]
-    public void AlertCoordinatesReadTheSameWhereTheDecimalMarkIsAComma()
+    public void AlertRecordsReadTheSameWhateverTheMachinesCulture()
     {
         System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
         try
         {
-            double ra = 12.0 + 30.0 / 60.0 + 36.5 / 3600.0;
-            Assert.Equal(ra, new ALRINO.Scheduler.GRBForm.GrbInfo("7;GRB261213A;12:30:36.5;+20:00:00;2026/12/13;10:00:00").RA, 9);
-            Assert.Equal(ra, ALRINO.Scheduler.Sexagesimal.Parse(ALRINO.Scheduler.Sexagesimal.FormatHMS(ra, 1)), 9);
+            foreach (string name in new[] { "de-DE", "th-TH" })
+            {
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+                double ra = 12.0 + 30.0 / 60.0 + 36.5 / 3600.0;
+                ALRINO.Scheduler.GRBForm.GrbInfo grb = new ALRINO.Scheduler.GRBForm.GrbInfo("7;GRB261213A;12:30:36.5;+20:00:00;2026/12/13;10:00:00");
+                Assert.Equal(ra, grb.RA, 9);
+                Assert.Equal(new DateTime(2026, 12, 13, 10, 0, 0), grb.UtcDate);
+                Assert.Equal(ra, ALRINO.Scheduler.Sexagesimal.Parse(ALRINO.Scheduler.Sexagesimal.FormatHMS(ra, 1)), 9);
+            }
         }
         finally
         {
