@@ -100,7 +100,7 @@ public class GRBForm : System.Windows.Forms.Form {
             c_App = (ISchedulerRemote)Activator.GetObject( typeof(ISchedulerRemote), "ipc://ACPSchedulerIpc/SchedulerRemote");
             // Activator.GetObject only builds a proxy without contacting the server, so this
             // property read forces a round trip and throws here if the Scheduler is not reachable.
-            System.DateTime dt = c_App.ClockUtcNow;
+            _ = c_App.ClockUtcNow;
         } catch ( Exception ) {
             // Returning with c_App null makes StartupOK false.
             MessageBox.Show( "The Scheduler is not running", "GRB Receiver", MessageBoxButtons.OK, MessageBoxIcon.Error );
@@ -331,7 +331,7 @@ public class GRBForm : System.Windows.Forms.Form {
             // The value is unused; the remote read makes a lost Scheduler connection throw
             // RemotingException on every tick, which the handler at the bottom turns into closing
             // the form.
-            bool flag = c_App.MultiUserLicense;
+            _ = c_App.MultiUserLicense;
 
             GrbInfo grb;
             string fake;
@@ -484,8 +484,8 @@ public class GRBForm : System.Windows.Forms.Form {
             // Decide on long exposure
 
             // Figure out how much time we want, and divide it up into 10 minute chunks
-            t = (float)((double) c_Conf.LongExposureCount1 *c_Conf.LongExposureInterval1
-                      + (double) c_Conf.LongExposureCount2 *c_Conf.LongExposureInterval2 );
+            t = (float)(c_Conf.LongExposureCount1 *c_Conf.LongExposureInterval1
+                      + c_Conf.LongExposureCount2 *c_Conf.LongExposureInterval2 );
             // The long total is rounded up to whole 600 s chunks: 20 x 60 s + 10 x 30 s = 1500 s
             // gives 2 full chunks plus 300 s, so n = 3.
             int n = (int) (t / 600);	// number of 10 minute chunks
