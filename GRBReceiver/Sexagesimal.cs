@@ -59,18 +59,18 @@ namespace ALRINO.Scheduler
       }
 
       // Read with the invariant culture, so the decimal mark is a dot on every machine.
-      double IntValue = Convert.ToDouble(m[0].Value, CultureInfo.InvariantCulture);
+      double Result = Convert.ToDouble(m[0].Value, CultureInfo.InvariantCulture);
       if (m.Count > 1)
       {
-        IntValue += (Convert.ToDouble(m[1].Value, CultureInfo.InvariantCulture) / 60.0);
+        Result += (Convert.ToDouble(m[1].Value, CultureInfo.InvariantCulture) / 60.0);
         if (m.Count > 2)
         {
-          IntValue += (Convert.ToDouble(m[2].Value, CultureInfo.InvariantCulture) / 3600.0);
+          Result += (Convert.ToDouble(m[2].Value, CultureInfo.InvariantCulture) / 3600.0);
         }
       }
 
       // Fields after the third are ignored.
-      return IntValue * Sign;
+      return Result * Sign;
     }
     /// <summary>
     /// Conversion of double precision value to a sexagesimal string, with
@@ -114,7 +114,7 @@ namespace ALRINO.Scheduler
       string ThirdField = dValue.ToString(DoubleFormat, CultureInfo.InvariantCulture);
       // Carry a rounded 60 seconds into minutes, and 60 minutes into the first field, so 0.99999
       // prints 01:00:00, not 00:59:60.
-      if ((ThirdField.Substring(0, 2) == "60"))
+      if (ThirdField.Substring(0, 2) == "60")
       {
         dValue = 0.0;
         ThirdField = dValue.ToString(DoubleFormat, CultureInfo.InvariantCulture);
@@ -186,8 +186,7 @@ namespace ALRINO.Scheduler
     /// </example>
     public static string FormatDMS(double Value, int DecimalDigits)
     {
-      // (char)34 is the double quote, the seconds symbol.
-      return Format(Value, "° ", "' ", (char)34 + " ", DecimalDigits);
+      return Format(Value, "° ", "' ", "\" ", DecimalDigits);
     }
     /// <summary>
     /// Converts a double precision value to a sexagesimal string delimited
@@ -204,7 +203,7 @@ namespace ALRINO.Scheduler
     /// </example>
     public static string FormatDMS(double Value)
     {
-      return Format(Value, "° ", "' ", (char)34 + " ", 0);
+      return Format(Value, "° ", "' ", "\" ", 0);
     }
   }
 }
